@@ -65,13 +65,14 @@ namespace UnityEngine
                     return false;
                 Component component = gameObject.Add(type);
                 string[] names = words.Skip(1).ToArray();
-                AnimationClip[] clips = names.Select(n => new AnimationClip { name = n }).ToArray();
+                IEnumerable<AnimationClip> clips = names.Select(n => new AnimationClip { name = n });
                 if (component is Renderer renderer)
                     renderer.materials = names.Select(NewMaterial).ToArray();
                 else if (component is Animator animator)
-                    animator.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = clips };
+                    animator.runtimeAnimatorController = new RuntimeAnimatorController { animationClips = clips.ToArray() };
                 else if (component is Animation animation)
-                    Array.ForEach(clips, animation.AddClip);
+                    foreach (AnimationClip clip in clips)
+                        animation.AddClip(clip);
             }
             return true;
         }
