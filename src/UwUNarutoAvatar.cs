@@ -21,6 +21,7 @@ internal sealed class UwUNarutoAvatar : MonoBehaviour
     private Transform? _flashlightFollowPoint;
     private Transform? _originalFlashlightLocal;
     private Transform? _originalFlashlightClient;
+    private Transform? _originalFlashlightParent;
     private Vector3 _lastPosition;
     private string _state = string.Empty;
     private float _moveSpeed;
@@ -428,6 +429,7 @@ internal sealed class UwUNarutoAvatar : MonoBehaviour
             _flashlight = flashlight;
             _originalFlashlightLocal = UwUNarutoAccess.GetFlashlightLocal(flashlight);
             _originalFlashlightClient = UwUNarutoAccess.GetFlashlightClient(flashlight);
+            _originalFlashlightParent = flashlight.transform.parent;
             _capturedFlashlight = true;
         }
         UwUNarutoAccess.SetFlashlightClient(flashlight, _flashlightFollowPoint);
@@ -451,9 +453,12 @@ internal sealed class UwUNarutoAvatar : MonoBehaviour
             UwUNarutoAccess.SetFlashlightClient(_flashlight, _originalFlashlightClient);
         if (UwUNarutoAccess.GetFlashlightLocal(_flashlight) == _flashlightFollowPoint)
             UwUNarutoAccess.SetFlashlightLocal(_flashlight, _originalFlashlightLocal);
+        if (_flashlight.transform.parent == _flashlightFollowPoint)
+            _flashlight.transform.SetParent(_originalFlashlightParent, false);
         _flashlight = null;
         _originalFlashlightLocal = null;
         _originalFlashlightClient = null;
+        _originalFlashlightParent = null;
         _capturedFlashlight = false;
     }
 

@@ -233,6 +233,10 @@ public sealed class PluginTests : IDisposable
         Frames(1, key: KeyCode.V);
         Assert.Same(client, remoteLight.FollowTransformClient);
         Assert.Same(localFollow, localLight.FollowTransformLocal);
+        Assert.Same(local.transform, localLight.transform.parent);
+        Frames(1, key: KeyCode.V);
+        UnityEngine.Object.Destroy(local.GetComponentInChildren<UwUNarutoAvatar>(true)!);
+        Assert.True(localLight != null && localLight.transform.parent == local.transform);
     }
 
     [Fact]
