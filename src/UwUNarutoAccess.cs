@@ -153,7 +153,7 @@ namespace Alranix.REPO.UwUNaruto
             if (field == null || (target == null && !field.IsStatic))
                 return false;
             object value = field.GetValue(target);
-            return value is bool && (bool)value;
+            return value is bool flag && flag;
         }
 
         private static float GetFloat(FieldInfo field, object target)
@@ -161,7 +161,7 @@ namespace Alranix.REPO.UwUNaruto
             if (field == null || (target == null && !field.IsStatic))
                 return 0f;
             object value = field.GetValue(target);
-            return value is float ? (float)value : 0f;
+            return value is float number ? number : 0f;
         }
 
         private static void Set(FieldInfo field, object target, object value)

@@ -193,7 +193,7 @@ internal sealed class UwUNarutoAvatar : MonoBehaviour
                 Material material = materials[i];
                 if (material == null)
                     continue;
-                if (material.name.IndexOf("Body", System.StringComparison.OrdinalIgnoreCase) < 0)
+                if (material.name.IndexOf("Body", StringComparison.OrdinalIgnoreCase) < 0)
                     continue;
                 if (!material.HasProperty("_MainTex"))
                     continue;
@@ -368,7 +368,7 @@ internal sealed class UwUNarutoAvatar : MonoBehaviour
         CaptureOriginalRenderers();
         CaptureMeshParent();
         if (_meshParent != null && _capturedMeshParent)
-            _meshParent!.SetActive(!hidden && _meshParentWasActive);
+            _meshParent.SetActive(!hidden && _meshParentWasActive);
         foreach (KeyValuePair<Renderer, bool> entry in _originalRenderers)
         {
             Renderer renderer = entry.Key;
