@@ -170,12 +170,12 @@ internal sealed class UwUNarutoAvatar : MonoBehaviour
             string path = Path.Combine(UwUNarutoPlugin.PluginDirectory, "reina_skin_fix.png");
             if (File.Exists(path))
             {
-                Texture2D t = new(2, 2, TextureFormat.RGBA32, true);
-                if (ImageConversion.LoadImage(t, File.ReadAllBytes(path)))
+                Texture2D texture = new(2, 2, TextureFormat.RGBA32, true);
+                if (ImageConversion.LoadImage(texture, File.ReadAllBytes(path)))
                 {
-                    t.name = "Alranix Reina Kuroda Skin";
-                    t.wrapMode = TextureWrapMode.Clamp;
-                    _skinFixTexture = t;
+                    texture.name = "Alranix Reina Kuroda Skin";
+                    texture.wrapMode = TextureWrapMode.Clamp;
+                    _skinFixTexture = texture;
                 }
             }
         }
@@ -285,17 +285,17 @@ internal sealed class UwUNarutoAvatar : MonoBehaviour
         bool any = false;
         for (int i = 0; i < _modelRenderers.Length; i++)
         {
-            Renderer? r = _modelRenderers[i];
-            if (r == null)
+            Renderer? renderer = _modelRenderers[i];
+            if (renderer == null)
                 continue;
             if (!any)
             {
-                bounds = r.bounds;
+                bounds = renderer.bounds;
                 any = true;
             }
             else
             {
-                bounds.Encapsulate(r.bounds);
+                bounds.Encapsulate(renderer.bounds);
             }
         }
         if (!any)
@@ -318,17 +318,17 @@ internal sealed class UwUNarutoAvatar : MonoBehaviour
         _fillLights = new Light[offsets.Length];
         for (int i = 0; i < offsets.Length; i++)
         {
-            GameObject light = new("Alranix Reina Kuroda Light " + i);
-            light.transform.SetParent(container.transform, false);
-            light.transform.localPosition = offsets[i];
-            Light l = light.AddComponent<Light>();
-            l.type = LightType.Point;
-            l.color = new Color(1f, 0.98f, 0.95f);
-            l.shadows = LightShadows.None;
-            l.renderMode = LightRenderMode.ForcePixel;
-            l.bounceIntensity = 0f;
-            l.cullingMask = -1;
-            _fillLights[i] = l;
+            GameObject lightObject = new("Alranix Reina Kuroda Light " + i);
+            lightObject.transform.SetParent(container.transform, false);
+            lightObject.transform.localPosition = offsets[i];
+            Light light = lightObject.AddComponent<Light>();
+            light.type = LightType.Point;
+            light.color = new Color(1f, 0.98f, 0.95f);
+            light.shadows = LightShadows.None;
+            light.renderMode = LightRenderMode.ForcePixel;
+            light.bounceIntensity = 0f;
+            light.cullingMask = -1;
+            _fillLights[i] = light;
         }
     }
 
